@@ -70,7 +70,7 @@ namespace Ellavex.ManualStationPull
         {
             SelectorUI?.Close();
             // Removes only the patches registered under this plugin's Harmony id.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
             ModText.Dispose();
             _harmony = null;
             Instance = null;

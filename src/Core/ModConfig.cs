@@ -13,6 +13,9 @@ using UnityEngine;
 
 namespace Ellavex.ManualStationPull.Core
 {
+    /// <summary>Kept so that old settings files still bind; choices are always saved per world.</summary>
+    internal enum SelectionPersistenceMode { World }
+
     internal sealed class ModConfig
     {
         internal readonly ConfigEntry<bool> Enabled;

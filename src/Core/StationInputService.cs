@@ -467,7 +467,7 @@ internal sealed class StationInputService
     /// Does nothing if the handle is missing. Save failures are logged, never thrown, which matters
     /// because Rollback calls this.
     /// </summary>
-    private static void SaveContainer(Container container)
+    internal static void SaveContainer(Container container)
     {
         if (container == null || ContainerSave == null) return;
         try { ContainerSave.Invoke(container, null); }

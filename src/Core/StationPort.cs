@@ -10,6 +10,9 @@ using UnityEngine;
 
 namespace Ellavex.ManualStationPull.Core;
 
+/// <summary>Which rule a port follows: Level, capacity and the RPC that Add sends.</summary>
+internal enum StationPortKind { Ore, Kiln, WoodHatch, Oven, Fire, Coal }
+
 internal sealed class StationPort
 {
     internal readonly Component Station;

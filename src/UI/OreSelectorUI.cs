@@ -948,7 +948,7 @@ namespace Ellavex.ManualStationPull.UI
             Button button = CreateButton(parent, label, false);
             Size(button.gameObject, width, _compact ? 28 : 32);
             button.interactable = enabled;
-            button.GetComponentInChildren<Text>().color = enabled ? Color.white : new Color(.54f, .51f, .45f);
+            button.GetComponentInChildren<Text>(true).color = enabled ? Color.white : new Color(.54f, .51f, .45f);
             button.onClick.AddListener(() => action());
             if (_firstSelectable == null && enabled) _firstSelectable = button;
         }
