@@ -101,6 +101,7 @@ internal sealed class StationSupplies
         loaded.m_stack = 1;
         if (!source.RemoveItem(item, 1)) loaded = null;
         else
+        {
             try { port.Add(loaded, id); }
             catch (Exception e)
             {
@@ -108,6 +109,7 @@ internal sealed class StationSupplies
                 loaded = null;
                 ManualStationPullPlugin.Log.LogWarning("Wood transfer: " + e.Message);
             }
+        }
         if (container) StationInputService.SaveContainer(container);
         return loaded != null;
     }
