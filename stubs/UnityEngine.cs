@@ -31,7 +31,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => m_id;
-        public override string ToString() => name;
 
         /// <summary>Takes effect at the end of the current frame, as in the engine.</summary>
         public static void Destroy(Object o)
@@ -166,7 +165,6 @@ namespace UnityEngine
         private Transform m_parent;
         private Vector3 m_localPosition;
 
-        public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Vector3 position
         {
             get => m_parent == null ? m_localPosition : m_parent.position + m_localPosition;

@@ -444,7 +444,7 @@ internal sealed class StationInputService
         return count;
     }
 
-    private static Sprite SafeGetIcon(ItemDrop drop)
+    internal static Sprite SafeGetIcon(ItemDrop drop)
     {
         // Any exception while loading the icon yields null instead.
         try { return drop?.m_itemData?.GetIcon(); } catch { return null; }

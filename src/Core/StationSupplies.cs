@@ -52,7 +52,7 @@ internal sealed class StationSupplies
                 PrefabName = id,
                 SharedName = drop.m_itemData.m_shared.m_name,
                 DisplayName = StationInputService.LocalizeItem(drop),
-                Icon = drop.m_itemData.GetIcon(),
+                Icon = StationInputService.SafeGetIcon(drop),
                 Carried = carried,
                 Nearby = nearby,
                 Total = carried + nearby,
