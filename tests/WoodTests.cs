@@ -46,6 +46,19 @@ public sealed class WoodTests : PluginTest
         Assert.Equal(0f, Fuel(W.Fire));
         Assert.Equal(10, Count(W.Chest2.GetInventory(), "FineWood"));
         Assert.Equal("No allowed wood in your pack or nearby chests.", LastMessage);
+
+        P.GetInventory().AddItem(Example.World.Prefab("FineWood"), 1);
+        var fineWood = P.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "FineWood");
+        var ore = P.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "CopperOre");
+        foreach (var (target, item) in new[] { ("oven", fineWood), ("oven", ore), ("kiln", ore) })
+        {
+            Assert.False(P.Interact(W.Targets[target], item));
+            Assert.Equal("Wrong item", LastMessage);
+        }
+        Assert.Equal(1, Count(P.GetInventory(), "FineWood"));
+        Assert.Equal(5, Count(P.GetInventory(), "CopperOre"));
+        Assert.Equal(0f, Fuel(W.Oven));
+        Assert.Equal(0, Queue(W.Kiln));
     }
 
     [Fact]

@@ -116,7 +116,7 @@ internal sealed class StationSupplies
 
     /// <summary>
     /// The player's press on a wood port, answered with the game's own messages where the game has
-    /// one. A used item that is not wood is left alone.
+    /// one. A used item that is not wood, or is protected wood, is refused as the wrong item.
     /// </summary>
     internal bool UseWood(StationPort port, Player player, ItemDrop.ItemData item)
     {
@@ -130,7 +130,11 @@ internal sealed class StationSupplies
         if (item != null)
         {
             var id = item.m_dropPrefab ? Utils.GetPrefabName(item.m_dropPrefab) : null;
-            if (!Preferences.IsWood(id)) return false;
+            if (!Preferences.IsWood(id) || !Preferences.Read(player).Contains(id))
+            {
+                player.Message(MessageHud.MessageType.Center, "$msg_wrongitem");
+                return false;
+            }
             Load(port, player.GetInventory(), null, item, id, out loaded);
         }
         else TryLoadFirst(port, player, Preferences.Read(player).Where(Preferences.IsWood), false, out loaded);
