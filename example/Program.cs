@@ -32,6 +32,12 @@ while ((line = Terminal.ReadLine()) != null)
             var item = words.Length > 2 ? player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == words[2]) : null;
             player.Interact(player.m_hovering, item);
             break;
+        case "wheel": Wheel(world.Targets.GetValueOrDefault(rest)); break;
+        case "move": player.transform.position = new Vector3(float.Parse(words[1], CultureInfo.InvariantCulture), 0f, float.Parse(words[2], CultureInfo.InvariantCulture)); break;
+        case "screen":
+            var open = words[2] == "on";
+            if (words[1] == "inventory") InventoryGui.m_visible = open; else if (words[1] == "menu") Menu.m_visible = open; else Console.m_visible = open;
+            break;
         case "click": Click(rest); break;
         case "drag": Drag(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture)); break;
         case "slider":
@@ -90,7 +96,8 @@ void Show()
     if (panel)
     {
         var rect = (RectTransform)panel!;
-        Terminal.WriteLine($"  window: {Label(panel.Find("Header").Find("Title"))} at {RectTransformUtility.ScreenCenter(rect)} scale {rect.localScale.x:0.###}");
+        var title = panel.Find("Header").Find("Title");
+        Terminal.WriteLine($"  window: {Label(title)} [font {title.GetComponent<Text>().font.name}] at {RectTransformUtility.ScreenCenter(rect)} scale {rect.localScale.x:0.###}");
         foreach (Transform part in panel)
             if (part.gameObject.activeSelf && part.name != "Header" && part.name != "Scroll") Terminal.WriteLine("    " + Describe(part));
         foreach (Transform row in panel.Find("Scroll").Find("Viewport").Find("Content"))
@@ -99,13 +106,27 @@ void Show()
     if (player.m_hovering) Terminal.WriteLine("  hover: " + Localization.instance.Localize(player.m_hovering.GetComponentInParent<Hoverable>()?.GetHoverText() ?? "").Replace("\n", " / "));
     Terminal.WriteLine("  pack: " + Contents(player.GetInventory()));
     Terminal.WriteLine("  chest1: " + Contents(world.Chest1.GetInventory()) + "; chest2: " + Contents(world.Chest2.GetInventory()));
-    foreach (var (name, station) in new (string, Component)[] { ("smelter", world.Smelter), ("kiln", world.Kiln), ("oven", world.Oven), ("fire", world.Fire) })
+    foreach (var (name, station) in new (string, Component)[] { ("smelter", world.Smelter), ("kiln", world.Kiln), ("oven", world.Oven), ("fire", world.Fire), ("hatch", world.Hatch) })
     {
         var zdo = station.GetComponent<ZNetView>().GetZDO();
-        var queue = station is Smelter ? $"queue {zdo.GetInt(ZDOVars.s_queued)} [{zdo.GetString("queue")}], " : "";
+        var queue = station is Smelter { m_addOreSwitch: not null } ? $"queue {zdo.GetInt(ZDOVars.s_queued)} [{zdo.GetString("queue")}], " : "";
         Terminal.WriteLine($"  {name}: {queue}fuel {zdo.GetFloat(ZDOVars.s_fuel)}");
     }
     Terminal.WriteLine("  coal on the ground: " + Resources.FindObjectsOfTypeAll<ItemDrop>().Count(d => d.name == "Coal(Clone)"));
+}
+
+/// <summary>The game's item list for a hatch or a fire: shown only when the station says it may be used.</summary>
+void Wheel(GameObject? target)
+{
+    var hatch = target ? target!.GetComponent<Switch>() : null;
+    var smelter = hatch ? hatch!.GetComponentInParent<Smelter>() : null;
+    var oven = hatch ? hatch!.GetComponentInParent<CookingStation>() : null;
+    var fire = target ? target!.GetComponent<Fireplace>() : null;
+    List<string>? items = null;
+    var listed = fire ? fire!.CanUseItems(player, true) && fire.TryGetItems(player, out items)
+        : smelter ? smelter!.CanUseItems(player, hatch!, true) && smelter.TryGetItems(player, hatch!, out items)
+        : oven && oven!.CanUseItems(player, hatch!, true) && oven.TryGetItems(player, hatch!, out items);
+    if (listed) Terminal.WriteLine("  wheel: " + string.Join(", ", items!.Select(Localization.instance.Localize)));
 }
 
 string Describe(Transform part)

@@ -1,13 +1,15 @@
 /*
  * The host's part, shared by the example and the tests: it sets up the settings folder, the
- * language and the network, loads the plug-in as the loader does (before the world, so that its
- * Container.Awake patch sees the chests), then builds a small base around the local player.
+ * language, the network and the event system, loads the plug-in as the loader does (before the
+ * world, so that its Container.Awake patch sees the chests), then builds a small base around the
+ * local player.
  */
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace ManualStationPull.Example;
 
@@ -20,7 +22,7 @@ internal sealed class World
 
     internal BaseUnityPlugin Plugin = null!;
     internal Player Player = null!;
-    internal Smelter Smelter = null!, Kiln = null!;
+    internal Smelter Smelter = null!, Kiln = null!, Hatch = null!;
     internal CookingStation Oven = null!;
     internal Fireplace Fire = null!;
     internal Container Chest1 = null!, Chest2 = null!;
@@ -33,6 +35,7 @@ internal sealed class World
         Localization.Initialize("English");
         Localization.instance.LoadCSV(new TextAsset(GameTexts), "English");
         new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene));
+        new GameObject("EventSystem", typeof(EventSystem));
         foreach (var (prefab, name, stack) in new[] { ("CopperOre", "copperore", 30), ("TinOre", "tinore", 30), ("Copper", "copper", 30),
             ("Tin", "tin", 30), ("Wood", "wood", 50), ("FineWood", "finewood", 50), ("RoundLog", "roundlog", 50), ("Coal", "coal", 50) })
             ItemPrefab(prefab, "$item_" + name, stack);
@@ -67,6 +70,7 @@ internal sealed class World
         Player.m_knownMaterials.UnionWith(new[] { "$item_copperore", "$item_tinore", "$item_wood", "$item_finewood", "$item_coal" });
         Player.GetInventory().AddItem(Prefab("CopperOre"), 5);
         Player.GetInventory().AddItem(Prefab("Wood"), 10);
+        Player.GetInventory().AddItem(Prefab("FineWood"), 3);
 
         var smelter = Piece("smelter", new Vector3(3f, 0f, 0f));
         Smelter = smelter.AddComponent<Smelter>();
@@ -89,6 +93,12 @@ internal sealed class World
         Oven.m_addFuelSwitch = Switch(oven, "oven");
         Oven.m_fuelItem = Prefab("Wood").GetComponent<ItemDrop>();
         oven.SetActive(true);
+
+        var hatch = Piece("wood_furnace", new Vector3(-3f, 0f, 3f));
+        Hatch = hatch.AddComponent<Smelter>();
+        Hatch.m_addWoodSwitch = Switch(hatch, "hatch");
+        Hatch.m_fuelItem = Prefab("Wood").GetComponent<ItemDrop>();
+        hatch.SetActive(true);
 
         Fire = AddFire(new Vector3(0f, 0f, -3f));
         Fire.m_canTurnOff = true;

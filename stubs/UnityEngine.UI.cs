@@ -39,6 +39,7 @@ namespace UnityEngine.EventSystems
         public static EventSystem current { get; set; }
         public GameObject currentSelectedGameObject { get; private set; }
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+        private void Awake() => current = this;
     }
 
     public class PointerEventData

@@ -81,7 +81,8 @@ public sealed class StationTests : PluginTest
         Assert.Equal(1f, Fuel(W.Fire));
         Assert.Equal(19, Count(W.Chest2.GetInventory(), "Coal"));
         Assert.Equal(10, Count(P.GetInventory(), "Wood"));
-        Assert.Equal(20 - 3, Count(W.Chest2.GetInventory(), "Wood"));
+        Assert.Equal(1f, Fuel(W.Hatch));
+        Assert.Equal(20 - 4, Count(W.Chest2.GetInventory(), "Wood"));
     }
 
     [Fact]
@@ -91,13 +92,12 @@ public sealed class StationTests : PluginTest
         var fires = Enumerable.Range(0, 10).Select(i => W.AddFire(new Vector3(i, 0f, 6f))).ToList();
         Engine.RunFrame();
         Assert.Equal(20 - 7, Count(W.Chest2.GetInventory(), "Wood"));
-        Assert.Equal(8, fires.Concat(new[] { W.Fire }).Sum(Fuel) + Fuel(W.Oven) + Queue(W.Kiln) + Fuel(W.Smelter));
+        Assert.Equal(8, fires.Concat(new[] { W.Fire }).Sum(Fuel) + Fuel(W.Oven) + Queue(W.Kiln) + Fuel(W.Smelter) + Fuel(W.Hatch));
     }
 
     [Fact]
     public void TheItemWheelListsCarriedWoodByTheOrderAndOnlyKnownOres()
     {
-        P.GetInventory().AddItem(Example.World.Prefab("FineWood"), 3);
         P.GetInventory().AddItem(Example.World.Prefab("TinOre"), 3);
         Mod.Supplies.Preferences.Write(P, new List<string> { "FineWood", "Wood" });
         Assert.True(W.Oven.TryGetItems(P, W.Oven.m_addFuelSwitch, out var wood));

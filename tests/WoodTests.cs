@@ -47,7 +47,6 @@ public sealed class WoodTests : PluginTest
         Assert.Equal(10, Count(W.Chest2.GetInventory(), "FineWood"));
         Assert.Equal("No allowed wood in your pack or nearby chests.", LastMessage);
 
-        P.GetInventory().AddItem(Example.World.Prefab("FineWood"), 1);
         var fineWood = P.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "FineWood");
         var ore = P.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "CopperOre");
         foreach (var (target, item) in new[] { ("oven", fineWood), ("oven", ore), ("kiln", ore) })
@@ -55,7 +54,7 @@ public sealed class WoodTests : PluginTest
             Assert.False(P.Interact(W.Targets[target], item));
             Assert.Equal("Wrong item", LastMessage);
         }
-        Assert.Equal(1, Count(P.GetInventory(), "FineWood"));
+        Assert.Equal(3, Count(P.GetInventory(), "FineWood"));
         Assert.Equal(5, Count(P.GetInventory(), "CopperOre"));
         Assert.Equal(0f, Fuel(W.Oven));
         Assert.Equal(0, Queue(W.Kiln));
@@ -113,7 +112,7 @@ public sealed class WoodTests : PluginTest
     public void TheWoodWindowListsDiscoveredWoodsWithTheirStock()
     {
         var choices = Mod.Supplies.Choices(Mod.Supplies.WoodPort(W.Fire), P);
-        Assert.Equal(new[] { "Wood 10+20", "FineWood 0+10" }, choices.Select(c => c.PrefabName + " " + c.Carried + "+" + c.Nearby));
+        Assert.Equal(new[] { "Wood 10+20", "FineWood 3+10" }, choices.Select(c => c.PrefabName + " " + c.Carried + "+" + c.Nearby));
         Assert.All(choices, c => Assert.Equal(c.Carried + c.Nearby, c.Total));
     }
 }
