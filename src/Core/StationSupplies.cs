@@ -127,17 +127,18 @@ internal sealed class StationSupplies
             return false;
         }
         ItemDrop.ItemData loaded = null;
+        var allowed = Preferences.Read(player).Where(Preferences.IsWood);
         if (item != null)
         {
             var id = item.m_dropPrefab ? Utils.GetPrefabName(item.m_dropPrefab) : null;
-            if (!Preferences.IsWood(id) || !Preferences.Read(player).Contains(id))
+            if (!allowed.Contains(id))
             {
                 player.Message(MessageHud.MessageType.Center, "$msg_wrongitem");
                 return false;
             }
             Load(port, player.GetInventory(), null, item, id, out loaded);
         }
-        else TryLoadFirst(port, player, Preferences.Read(player).Where(Preferences.IsWood), false, out loaded);
+        else TryLoadFirst(port, player, allowed, false, out loaded);
         player.Message(MessageHud.MessageType.Center, loaded != null ? "$msg_added " + loaded.m_shared.m_name : ModText.Get("$msp_no_wood_supply"));
         return loaded != null;
     }
