@@ -38,9 +38,9 @@ internal sealed class SelectorGearIcon : MaskableGraphic
         {
             var angle = i * Mathf.PI * 2f / points;
             var direction = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
-            // In each run of six points the third and fourth reach full radius and the rest sit at
-            // 0.76, so 48 points give eight raised tips.
-            var quartet = i % 6;
+            // In each run of four points the third and fourth reach full radius and the rest sit at
+            // 0.76, so 48 points give twelve raised tips.
+            var quartet = i % 4;
             var radius = quartet == 2 || quartet == 3 ? outer : outer * 0.76f;
             mesh.AddVert(r.center + direction * radius, color, Vector2.zero);
             // The inner vertex at 0.34 of the radius leaves a hole in the middle, so point i owns
