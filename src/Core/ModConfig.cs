@@ -96,7 +96,7 @@ namespace Ellavex.ManualStationPull.Core
                     // that does not parse, NaN or infinity leaves 100.
                     if (float.TryParse(oldLayoutScale, NumberStyles.Float, CultureInfo.InvariantCulture, out var migrated)
                         && !float.IsNaN(migrated) && !float.IsInfinity(migrated))
-                        scalePercent = Mathf.Clamp(Mathf.RoundToInt(migrated * 100f / 0.7f), 40, 150);
+                        scalePercent = Mathf.Clamp(Mathf.RoundToInt(migrated * 100f / PlayerLayout.ReferenceScale), 40, 150);
                 }
             }
             // A file that lacks a [SelectorLayout] section gets its own one-time backup. The check

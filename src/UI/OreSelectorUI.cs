@@ -1004,7 +1004,7 @@ namespace Ellavex.ManualStationPull.UI
             float fitScale = Mathf.Min((area.x - minimumScreenMargin) / rect.rect.width, (area.y - minimumScreenMargin) / rect.rect.height);
             // The slider maps to 0.7 times its percentage, so 100 gives 0.7 and 150 gives 1.05.
             // The result is capped by fitScale and never drops below 0.01.
-            float scale = Mathf.Clamp(.7f * _scaleSlider.value / 100f, .01f, Mathf.Max(.01f, fitScale));
+            float scale = Mathf.Clamp(PlayerLayout.ReferenceScale * _scaleSlider.value / 100f, .01f, Mathf.Max(.01f, fitScale));
             rect.localScale = new Vector3(scale, scale, 1f);
             Vector2 scaled = rect.rect.size * scale;
             // max is the free space left by the scaled panel, and the normalized position maps
