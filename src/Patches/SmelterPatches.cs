@@ -66,7 +66,7 @@ internal static class SmelterAddOrePatch
         var ranked = priorities.Count > 0 || mod.Selections.HasRankedOrder(__instance, player);
         // With no ranking and exactly one stocked, discovered candidate, that candidate is saved
         // as the selection and added. The add is attempted only if saving succeeds.
-        if (!ranked && candidates.Count == 1 && Ellavex.ManualStationPull.Core.StationInputService.IsDiscovered(player, candidates[0].SourceDrop.m_itemData) &&
+        if (!ranked && candidates.Count == 1 && StationInputService.IsDiscovered(player, candidates[0].SourceDrop.m_itemData) &&
             mod.Selections.Set(__instance, player, candidates[0].PrefabName))
         {
             __result = mod.Stations.TryAddByPrefab(__instance, sw, player, candidates[0].PrefabName);
@@ -96,10 +96,10 @@ internal static class SmelterHoverOrePatch
         // Maps each prioritised id to the drop it converts and keeps only drops that exist and
         // that the player has discovered, so undiscovered ores never appear in the hint.
         var priorities = instance.Selections.GetOrder(__instance, player).Select(id => instance.Stations.FindConversionDrop(__instance, id))
-            .Where(drop => drop && Ellavex.ManualStationPull.Core.StationInputService.IsDiscovered(player, drop.m_itemData)).ToList();
+            .Where(drop => drop && StationInputService.IsDiscovered(player, drop.m_itemData)).ToList();
         if (priorities.Count > 1)
         {
-            var names = priorities.Take(3).Select(Ellavex.ManualStationPull.Core.StationInputService.LocalizeItem);
+            var names = priorities.Take(3).Select(StationInputService.LocalizeItem);
             // Shows at most three names. With four priorities A, B, C and D, the text is "A > B >
             // C …".
             var order = string.Join(" > ", names) + (priorities.Count > 3 ? " …" : "");
@@ -111,7 +111,7 @@ internal static class SmelterHoverOrePatch
             // A single selection also shows its available count, read through the cached lookup
             // because hover text is rebuilt often.
             var count = instance.Stations.GetAvailableCountCached(__instance, player, Utils.GetPrefabName(drop.gameObject));
-            var shown = Ellavex.ManualStationPull.Core.StationInputService.LocalizeItem(drop) + " (" + count + ")";
+            var shown = StationInputService.LocalizeItem(drop) + " (" + count + ")";
             __result += "\n<color=#c6d8ff>" + ModText.Get("$msp_selected", shown) + "</color>";
         }
         else __result += "\n<color=#c6d8ff>" + ModText.Get("$msp_selected", "—") + "</color>";
@@ -245,8 +245,8 @@ internal static class WoodItemMenu
     }
     private static void AddCarried(string id, Player player, List<string> items)
     {
-            var drop = Ellavex.ManualStationPull.Core.StationInputService.FindPrefab(player.GetInventory(), id);
-            if (Ellavex.ManualStationPull.Core.StationInputService.IsDiscovered(player, drop)) items.Add(drop.m_shared.m_name);
+            var drop = StationInputService.FindPrefab(player.GetInventory(), id);
+            if (StationInputService.IsDiscovered(player, drop)) items.Add(drop.m_shared.m_name);
     }
     /// <summary>
     /// Returns false to skip the game's check; result is true exactly when Contents listed at least
