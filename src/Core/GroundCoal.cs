@@ -45,14 +45,14 @@ namespace Ellavex.ManualStationPull.Core
                 hits[i] = null;
                 if (rigidbody == null || !rigidbody.TryGetComponent(out ItemDrop drop) || Utils.GetPrefabName(drop.gameObject) != "Coal") continue;
                 var distance = (drop.transform.position - origin).sqrMagnitude;
-                var drop_view = drop.GetComponent<ZNetView>();
+                var dropView = drop.GetComponent<ZNetView>();
                 // The sphere matches colliders that touch it, so the drop's own position is
                 // checked against the range again.
-                if (distance > range * range || drop_view == null || !drop_view.IsValid()) continue;
+                if (distance > range * range || dropView == null || !dropView.IsValid()) continue;
                 if (settings.RespectWards.Value && !PrivateArea.CheckAccess(drop.transform.position, 0f, false, false)) continue;
                 // Only drops this peer owns can be removed; the nearest drop owned by another peer
                 // is remembered separately.
-                if (drop_view.IsOwner())
+                if (dropView.IsOwner())
                 {
                     if (distance <= bestLocal && drop.CanPickup(true))
                     {

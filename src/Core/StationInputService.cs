@@ -254,10 +254,10 @@ internal sealed class StationInputService
 
                 // Create the transient clone before removing the source item. An invalid
                 // template would otherwise leave the container item deleted.
-                var full = source.Clone();
+                var clone = source.Clone();
                 // Forces the clone to a single unit, so a source stack of 50 stages only 1.
-                full.m_stack = 1;
-                if (!TryInsertUniqueStagedItem(playerInventory, full, prefabName, out var staged))
+                clone.m_stack = 1;
+                if (!TryInsertUniqueStagedItem(playerInventory, clone, prefabName, out var staged))
                 {
                     player.Message(MessageHud.MessageType.Center, ModText.Get("$msp_free_slot"));
                     return false;

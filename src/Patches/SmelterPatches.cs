@@ -245,8 +245,8 @@ internal static class WoodItemMenu
     }
     private static void AddCarried(string id, Player player, List<string> items)
     {
-            var drop = StationInputService.FindPrefab(player.GetInventory(), id);
-            if (StationInputService.IsDiscovered(player, drop)) items.Add(drop.m_shared.m_name);
+            var item = StationInputService.FindPrefab(player.GetInventory(), id);
+            if (StationInputService.IsDiscovered(player, item)) items.Add(item.m_shared.m_name);
     }
     /// <summary>
     /// Returns false to skip the game's check; result is true exactly when Contents listed at least
@@ -294,8 +294,8 @@ internal static class DiscoveredOreWheel
     {
         // When the switch maps to a valid wood port, the game's list is replaced whole by the
         // preference-ordered carried wood.
-        if (!WoodInteractions.Active(player) || !WoodItemMenu.Contents(player, ManualStationPullPlugin.Instance.Supplies.WoodPort(switchRef), out var drops)) return true;
-        items = drops; __result = true; return false;
+        if (!WoodInteractions.Active(player) || !WoodItemMenu.Contents(player, ManualStationPullPlugin.Instance.Supplies.WoodPort(switchRef), out var woods)) return true;
+        items = woods; __result = true; return false;
     }
 }
 [HarmonyPatch] internal static class WoodSwitchItemAvailability
@@ -318,8 +318,8 @@ internal static class WoodFireItemList
 {
     private static bool Prefix(Fireplace __instance, Player player, ref List<string>? items, ref bool __result)
     {
-        if (!WoodInteractions.Active(player) || !WoodItemMenu.Contents(player, ManualStationPullPlugin.Instance.Supplies.WoodPort(__instance), out var drops)) return true;
-        items = drops; __result = true; return false;
+        if (!WoodInteractions.Active(player) || !WoodItemMenu.Contents(player, ManualStationPullPlugin.Instance.Supplies.WoodPort(__instance), out var woods)) return true;
+        items = woods; __result = true; return false;
     }
 }
 [HarmonyPatch(typeof(Fireplace), nameof(Fireplace.CanUseItems))]

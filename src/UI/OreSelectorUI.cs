@@ -744,8 +744,8 @@ namespace Ellavex.ManualStationPull.UI
             Transform row = CreateSettingsRow(name, out label);
             GameObject sliderObject = CreateUIObject(name + "Slider", row, typeof(Image), typeof(Slider));
             sliderObject.GetComponent<Image>().color = Color.clear;
-            LayoutElement rowLayout = Size(sliderObject, 120f, 34f);
-            rowLayout.flexibleWidth = 1f;
+            LayoutElement sliderLayout = Size(sliderObject, 120f, 34f);
+            sliderLayout.flexibleWidth = 1f;
             Graphic track = CreateUIObject("Track", sliderObject.transform, typeof(Image)).GetComponent<Image>();
             track.color = new Color(.56f, .48f, .34f);
             track.rectTransform.anchorMin = new Vector2(0f, .5f);
@@ -889,9 +889,9 @@ namespace Ellavex.ManualStationPull.UI
         /// 1-based. The button closures capture this build's lists. This stays correct because
         /// every action ends in SaveOrder, which rebuilds all rows.
         /// </summary>
-        private void PriorityRow(InputCandidate wood, int rank, List<string> visible, List<string> order)
+        private void PriorityRow(InputCandidate candidate, int rank, List<string> visible, List<string> order)
         {
-            GameObject container = CreateUIObject(wood.PrefabName, _content, typeof(SelectorBackground), typeof(HorizontalLayoutGroup));
+            GameObject container = CreateUIObject(candidate.PrefabName, _content, typeof(SelectorBackground), typeof(HorizontalLayoutGroup));
             TintBackground(container, rank >= 0 ? new Color(.2f, .23f, .17f, .96f) : new Color(.15f, .13f, .11f, .9f));
             AddLayout(container, _compact ? 36f : 51f);
             HorizontalLayoutGroup layout = container.GetComponent<HorizontalLayoutGroup>();
@@ -903,17 +903,17 @@ namespace Ellavex.ManualStationPull.UI
             rankText.text = rank >= 0 ? (rank + 1).ToString() : "";
             rankText.color = Amber; Size(rankText.gameObject, _compact ? 17 : 21, _compact ? 30 : 35);
             GameObject iconObject = CreateUIObject("Icon", container.transform, typeof(Image));
-            iconObject.GetComponent<Image>().sprite = wood.Icon;
+            iconObject.GetComponent<Image>().sprite = candidate.Icon;
             iconObject.GetComponent<Image>().preserveAspect = true;
             float iconSize = _compact ? 28f : 37f;
             Size(iconObject, iconSize, iconSize);
             Text name = CreateText("Name", container.transform, 18, FontStyle.Bold, TextAnchor.MiddleLeft);
-            name.text = wood.DisplayName; name.color = rank >= 0 ? Color.white : Muted;
+            name.text = candidate.DisplayName; name.color = rank >= 0 ? Color.white : Muted;
             if (_compact) { name.resizeTextForBestFit = true; name.resizeTextMinSize = 14; name.resizeTextMaxSize = 18; }
             Size(name.gameObject, 125f, _compact ? 32f : 40f).flexibleWidth = 1f;
             Text stock = CreateText("Stock", container.transform, 13, FontStyle.Normal, TextAnchor.MiddleRight);
-            stock.text = ModText.Get("$msp_pack_count", wood.Carried.ToString()) + "\n" +
-                ModText.Get("$msp_chest_count", wood.Nearby.ToString());
+            stock.text = ModText.Get("$msp_pack_count", candidate.Carried.ToString()) + "\n" +
+                ModText.Get("$msp_chest_count", candidate.Nearby.ToString());
             stock.resizeTextForBestFit = true; stock.resizeTextMinSize = 10; stock.resizeTextMaxSize = 13;
             stock.color = Muted; Size(stock.gameObject, 69f, _compact ? 32f : 40f);
 
@@ -922,8 +922,8 @@ namespace Ellavex.ManualStationPull.UI
                 // Up is disabled at rank 0 and Down on the last visible entry, so the neighbour
                 // index never leaves visible. The swap happens in the full order: with order
                 // [A,X,B] and visible [A,B], moving B up gives [B,X,A].
-                RowButton(container.transform, ModText.Get("$msp_up"), _compact ? 57 : 65, rank > 0, () => Move(wood.PrefabName, visible[rank - 1], order));
-                RowButton(container.transform, ModText.Get("$msp_down"), _compact ? 57 : 65, rank + 1 < visible.Count, () => Move(wood.PrefabName, visible[rank + 1], order));
+                RowButton(container.transform, ModText.Get("$msp_up"), _compact ? 57 : 65, rank > 0, () => Move(candidate.PrefabName, visible[rank - 1], order));
+                RowButton(container.transform, ModText.Get("$msp_down"), _compact ? 57 : 65, rank + 1 < visible.Count, () => Move(candidate.PrefabName, visible[rank + 1], order));
             }
             // In ore order a ranked row gets Remove and an unranked row Add. Wood mode uses the
             // protect and allow keys in the same positions.
@@ -934,7 +934,7 @@ namespace Ellavex.ManualStationPull.UI
                 List<string> updated = new List<string>(order);
                 // Removal drops the name from the saved order, which moves the row to the second
                 // section. Adding appends it, so it becomes the lowest-ranked visible entry.
-                if (rank >= 0) updated.Remove(wood.PrefabName); else updated.Add(wood.PrefabName);
+                if (rank >= 0) updated.Remove(candidate.PrefabName); else updated.Add(candidate.PrefabName);
                 SaveOrder(updated);
             });
         }
