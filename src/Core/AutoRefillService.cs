@@ -5,21 +5,9 @@
  * under fixed budgets and loads the first usable supply into each one. The registry is filled by a
  * Container Awake patch and pruned of destroyed containers whenever a snapshot is taken.
  */
-using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
-using Ellavex.ManualStationPull.Core;
-using Ellavex.ManualStationPull.Models;
-using Ellavex.ManualStationPull.UI;
-using Ellavex.ManualStationPull.Patches;
-using static BepInEx.BepInDependency;
 
 namespace Ellavex.ManualStationPull.Core
 {
